@@ -79,10 +79,8 @@ namespace SmartAssembly.MemoryManagement
         {
             try
             {
-                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                if (instance == null && Environment.OSVersion.Platform == PlatformID.Win32NT)
                 {
-                    // Calling this twice adds a second Idle handler, because the earlier instance
-                    // stays subscribed.
                     instance = new MemoryManager();
                 }
             }
