@@ -20,7 +20,7 @@ namespace SmartAssembly.MemoryManagement
         /// physical memory, not freed, so they fault back in when touched again.
         /// </summary>
         [DllImport("kernel32", EntryPoint="SetProcessWorkingSetSize")]
-        private extern static int SetProcessWorkingSetSize(IntPtr process, int minimumWorkingSetSize, int maximumWorkingSetSize);
+        private extern static int SetProcessWorkingSetSize(IntPtr process, IntPtr minimumWorkingSetSize, IntPtr maximumWorkingSetSize);
 
         private void ReleaseMemory()
         {
@@ -28,7 +28,7 @@ namespace SmartAssembly.MemoryManagement
             {
                 // Disposing releases only the Process wrapper, not the running process.
                 using (Process process = Process.GetCurrentProcess())
-                    SetProcessWorkingSetSize(process.Handle, -1, -1);
+                    SetProcessWorkingSetSize(process.Handle, new IntPtr(-1), new IntPtr(-1));
             }
             catch
             {
