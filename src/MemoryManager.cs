@@ -43,7 +43,7 @@ namespace SmartAssembly.MemoryManagement
                 long now = DateTime.Now.Ticks;
                 // Ticks are 100 ns units, so 10,000,000 ticks is one second. This caps trims at
                 // one per second during bursts of idle events.
-                if (now - lastHit > 10000000L)
+                if (now - lastHit > TimeSpan.TicksPerSecond)
                 {
                     lastHit = now;
                     ReleaseMemory();

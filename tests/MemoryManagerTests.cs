@@ -63,7 +63,7 @@ namespace SmartAssembly.MemoryManagement.Tests
                 if (count == 2)
                 {
                     afterTrim = (long)lastHit.GetValue(manager);
-                    setBack = trimmed - 20000000L;
+                    setBack = trimmed - 2 * TimeSpan.TicksPerSecond;
                     lastHit.SetValue(manager, setBack);
                     return false;
                 }
